@@ -39,7 +39,7 @@ namespace WinPEDiags
         /// These statics are set once when the class is first used. A change in the base folder
         /// after that is not seen.
         /// </summary>
-        private static string baseDriveLetter = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
+        private static string baseDriveLetter = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)) ?? string.Empty;
         private static string baseFolder = SOSCore.SOSUtils.GetBaseFolder();
         private static string diagSrcFilePath = System.IO.Path.Combine(baseFolder, diagRelPath);
         private static string tempPath = Path.GetTempPath();
@@ -1014,7 +1014,7 @@ namespace WinPEDiags
                 string diagModulesFolderPath = Path.Combine(PartitionInfoMng.GetMountedDriveRoot(), diagRelPath);
                 string mvcli_iniPath = Path.Combine(diagModulesFolderPath, @"mvcli.ini");
                 string arcconfigPath = Path.Combine(diagModulesFolderPath, @"arcconfig.xml");
-                string arcerrorPath = Path.Combine(diagModulesFolderPath, @"arcerror.txt ");
+                string arcerrorPath = Path.Combine(diagModulesFolderPath, @"arcerror.txt");
                 string logPath = Path.Combine(diagModulesFolderPath, @"log.txt");
                 DeleteQuietly(mvcli_iniPath);
                 DeleteQuietly(arcconfigPath);
