@@ -17,7 +17,7 @@ namespace WinPEDiags.Tests
         /// format, https://support.example/web?serviceTag=ABC1234&amp;errCode=7101-0001 (sub types
         /// 2, 5, 6 and 7).
         /// </summary>
-        internal static string WriteReport(string path, string modErrorLevel, params string[] devicesAndStatuses)
+        private static string WriteReport(string path, string modErrorLevel, params string[] devicesAndStatuses)
         {
             string packets = "";
             for (int i = 0; i < devicesAndStatuses.Length; i += 2)
