@@ -201,6 +201,7 @@ namespace WinPEDiags
             // is busy.
             if (diagWorker.IsBusy == false)
             {
+                DiagCompletion = false;
                 diagWorker.RunWorkerAsync((object)DiagTestName);
             }
         }
@@ -254,7 +255,7 @@ namespace WinPEDiags
                             try
                             {
                                 Logger.Info("Enter Battery Test Module");
-                                Process diagProcess = new Process();
+                                using Process diagProcess = new Process();
                                 diagProcess.StartInfo.RedirectStandardOutput = true;
                                 diagProcess.StartInfo.UseShellExecute = false;
                                 diagProcess.StartInfo.CreateNoWindow = true;
@@ -341,9 +342,8 @@ namespace WinPEDiags
                                 // holds the name of the test that failed.
                                 ActiveTestName = "";
                                 Logger.Info("Battery Test Module Completed");
-                                // Set on success only. It is never cleared at the start of a run,
-                                // so a value left from an earlier run stays until cancel sets it
-                                // to false.
+                                // Set on success only. It is cleared at the start of each run,
+                                // and again at the end of a cancelled run.
                                 DiagCompletion = true;
                             }
                             catch (Exception ex)
@@ -360,7 +360,7 @@ namespace WinPEDiags
                             try
                             {
                                 Logger.Info("Enter Cables Test Module");
-                                Process diagProcess = new Process();
+                                using Process diagProcess = new Process();
                                 diagProcess.StartInfo.RedirectStandardOutput = true;
                                 diagProcess.StartInfo.CreateNoWindow = true;
                                 diagProcess.StartInfo.UseShellExecute = false;
@@ -421,7 +421,7 @@ namespace WinPEDiags
                             try
                             {
                                 Logger.Info("Enter Disk Test Module");
-                                Process diagProcess = new Process();
+                                using Process diagProcess = new Process();
                                 diagProcess.StartInfo.RedirectStandardOutput = true;
                                 diagProcess.StartInfo.CreateNoWindow = true;
                                 diagProcess.StartInfo.UseShellExecute = false;
@@ -476,7 +476,7 @@ namespace WinPEDiags
                             try
                             {
                                 Logger.Info("Enter Fan Test Module");
-                                Process diagProcess = new Process();
+                                using Process diagProcess = new Process();
                                 diagProcess.StartInfo.RedirectStandardOutput = true;
                                 diagProcess.StartInfo.CreateNoWindow = true;
                                 diagProcess.StartInfo.UseShellExecute = false;
@@ -535,7 +535,7 @@ namespace WinPEDiags
                             try
                             {
                                 Logger.Info("Enter Memory Test Module");
-                                Process diagProcess = new Process();
+                                using Process diagProcess = new Process();
                                 diagProcess.StartInfo.RedirectStandardOutput = true;
                                 diagProcess.StartInfo.CreateNoWindow = true;
                                 diagProcess.StartInfo.UseShellExecute = false;
@@ -584,7 +584,7 @@ namespace WinPEDiags
                             try
                             {
                                 Logger.Info("Enter USB Test Module");
-                                Process diagProcess = new Process();
+                                using Process diagProcess = new Process();
                                 diagProcess.StartInfo.RedirectStandardOutput = true;
                                 diagProcess.StartInfo.CreateNoWindow = true;
                                 diagProcess.StartInfo.UseShellExecute = false;
@@ -647,7 +647,7 @@ namespace WinPEDiags
                             {
                                 Logger.Info("Enter Battery Test Module");
                                 string asyncBatteryDiagTestName = "Battery";
-                                Process diagProcessBattery = new Process();
+                                using Process diagProcessBattery = new Process();
                                 diagProcessBattery.StartInfo.RedirectStandardOutput = true;
                                 diagProcessBattery.StartInfo.UseShellExecute = false;
                                 diagProcessBattery.StartInfo.CreateNoWindow = true;
@@ -722,7 +722,7 @@ namespace WinPEDiags
                             {
                                 Logger.Info("Enter Cables Test Module");
                                 string asyncCablesDiagTestName = "Cables";
-                                Process diagProcessCables = new Process();
+                                using Process diagProcessCables = new Process();
                                 diagProcessCables.StartInfo.RedirectStandardOutput = true;
                                 diagProcessCables.StartInfo.CreateNoWindow = true;
                                 diagProcessCables.StartInfo.UseShellExecute = false;
@@ -781,7 +781,7 @@ namespace WinPEDiags
                             {
                                 Logger.Info("Enter Disk Test Module");
                                 string asyncDiskDiagTestName = "Disk";
-                                Process diagProcessDisk = new Process();
+                                using Process diagProcessDisk = new Process();
                                 diagProcessDisk.StartInfo.RedirectStandardOutput = true;
                                 diagProcessDisk.StartInfo.CreateNoWindow = true;
                                 diagProcessDisk.StartInfo.UseShellExecute = false;
@@ -829,7 +829,7 @@ namespace WinPEDiags
                             {
                                 Logger.Info("Enter Fan Test Module");
                                 string asyncFanDiagTestName = "Fan";
-                                Process diagProcessFan = new Process();
+                                using Process diagProcessFan = new Process();
                                 diagProcessFan.StartInfo.RedirectStandardOutput = true;
                                 diagProcessFan.StartInfo.CreateNoWindow = true;
                                 diagProcessFan.StartInfo.UseShellExecute = false;
@@ -884,7 +884,7 @@ namespace WinPEDiags
                             {
                                 Logger.Info("Enter Memory Test Module");
                                 string asyncMemoryDiagTestName = "Memory";
-                                Process diagProcessMemory = new Process();
+                                using Process diagProcessMemory = new Process();
                                 diagProcessMemory.StartInfo.RedirectStandardOutput = true;
                                 diagProcessMemory.StartInfo.CreateNoWindow = true;
                                 diagProcessMemory.StartInfo.UseShellExecute = false;
@@ -932,7 +932,7 @@ namespace WinPEDiags
                             {
                                 Logger.Info("Enter USB Test Module");
                                 string asyncUsbDiagTestName = "DDUsbDiag";
-                                Process diagProcessUsb = new Process();
+                                using Process diagProcessUsb = new Process();
                                 diagProcessUsb.StartInfo.RedirectStandardOutput = true;
                                 diagProcessUsb.StartInfo.CreateNoWindow = true;
                                 diagProcessUsb.StartInfo.UseShellExecute = false;
@@ -1004,6 +1004,10 @@ namespace WinPEDiags
             // RunWorkerCompletedEventArgs.Cancelled. This is set even when the tests stopped
             // because of an exception.
             e.Cancel = this.diagWorker.CancellationPending;
+            if (e.Cancel == true)
+            {
+                DiagCompletion = false;
+            }
         }
         private static  void DeleteExtraDiagsFile()
         {
@@ -1076,9 +1080,9 @@ namespace WinPEDiags
             string errorfaulthandling = null;
             List<TorritixExcaliburShare.ErrorResultObj> ListOfSubTestErrorInfo = new List<TorritixExcaliburShare.ErrorResultObj>();
             // DiagOutObj is assigned before any early return, because an out parameter must be set
-            // on every path. A missing file path or invalid XML therefore reports PASS with a null
+            // on every path. A missing file path or invalid XML therefore reports FAIL with a null
             // tool name and no errors.
-            DiagOutObj = new DiagResult(diagtoolname, diagOutputRes, ListOfSubTestErrorInfo);
+            DiagOutObj = new DiagResult(diagtoolname, DiagResultStatus.FAIL, ListOfSubTestErrorInfo);
             String modErrorLevel = String.Empty;
 
             if (!String.IsNullOrEmpty(DiagOutputFilePath))
@@ -1103,8 +1107,8 @@ namespace WinPEDiags
                     Logger.Info("Check Module Name and Test Module Overall Error Level");
 
                     // First() throws when the element is missing. The catch below then logs the
-                    // error and keeps the PASS result created above, so a malformed report reads
-                    // as a pass with no tool name.
+                    // error and keeps the FAIL result created above, so a malformed report reads
+                    // as a failure with no tool name.
                     diagtoolname = doc.Descendants("ModuleName").First().Value;
 
                     modErrorLevel = doc.Descendants("ModErrorLevel").First().Value;
@@ -1151,11 +1155,9 @@ namespace WinPEDiags
                             else
                             {
                                 Logger.Error("No UID Found in Diag Output with Failure Status ");
+                                errorfaulthandling = null;
                             }
 
-                            // deviceName, errorCode and errorfaulthandling are declared outside
-                            // the loop. A failing packet with no UID therefore reuses the link
-                            // decoded for an earlier failing packet.
                             ErrorResultObj errorpacketInfo = new ErrorResultObj(deviceName, errorCode, errorfaulthandling);
                             Logger.Info(string.Format("Failure Device Name:{0}, ErrorCode:{1} and ErrorURL :{2}", deviceName, errorCode, errorfaulthandling));
                             ListOfSubTestErrorInfo.Add(errorpacketInfo);
@@ -1202,7 +1204,7 @@ namespace WinPEDiags
                     // The resource name is the assembly's simple name followed by ".errormap.xml".
                     // If no such resource is embedded, the stream is null, XDocument.Load throws,
                     // and the catch returns null.
-                    Stream readmestream = assembly.GetManifestResourceStream(assembly.GetName().Name + "."  + diagErrorCodeXml );
+                    using Stream readmestream = assembly.GetManifestResourceStream(assembly.GetName().Name + "."  + diagErrorCodeXml );
                     new XDocument();
 
                     foreach (XElement element in XDocument.Load(readmestream).Descendants("alldata"))

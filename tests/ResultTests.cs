@@ -68,6 +68,21 @@ namespace WinPEDiags.Tests
         }
 
         [Fact]
+        public void TruncatedOrIncompleteReportFails()
+        {
+            string truncated = Path.GetTempFileName();
+            File.WriteAllText(truncated, "<TorritixDiag><ModuleName>Battery</ModuleName><ModErr");
+            string noErrorLevel = Path.GetTempFileName();
+            File.WriteAllText(noErrorLevel, "<TorritixDiag><ModuleName>Battery</ModuleName></TorritixDiag>");
+
+            WinPEDiagsWrapper.ParseDiagFile(truncated, out DiagResult unreadable);
+            WinPEDiagsWrapper.ParseDiagFile(noErrorLevel, out DiagResult incomplete);
+
+            Assert.Equal(DiagResultStatus.FAIL, unreadable.Status);
+            Assert.Equal(DiagResultStatus.FAIL, incomplete.Status);
+        }
+
+        [Fact]
         public void OnlyFailWarningAndInitialzationErrorMakeFailingPackets()
         {
             WinPEDiagsWrapper.ParseDiagFile(WriteReport(Path.GetTempFileName(), "1", "A", "Fail", "B", "Pass", "C", "Warning", "D", "Initialzation Error"), out DiagResult failed);
