@@ -1077,7 +1077,7 @@ namespace WinPEDiags
             DiagResultStatus diagOutputRes = DiagResultStatus.PASS;
             string errorCode = null;
             string deviceName = null;
-            string errorfaulthandling = null;
+            string errorUrl = null;
             List<TorritixExcaliburShare.ErrorResultObj> ListOfSubTestErrorInfo = new List<TorritixExcaliburShare.ErrorResultObj>();
             // DiagOutObj is assigned before any early return, because an out parameter must be set
             // on every path. A missing file path or invalid XML therefore reports FAIL with a null
@@ -1137,8 +1137,8 @@ namespace WinPEDiags
                             diagOutputRes = DiagResultStatus.FAIL;
                             deviceName = (string)element.Element("DeviceName");
                             errorCode = (string)element.Element("ErrorCode");
-                            var cott = (string)element.Element("Message");
-                            Logger.Info(string.Format("Read Error Message: {0}", cott));
+                            string errorMessage = (string)element.Element("Message");
+                            Logger.Info(string.Format("Read Error Message: {0}", errorMessage));
 
                             Logger.Info("Parse Xml for UID");
 
@@ -1150,16 +1150,16 @@ namespace WinPEDiags
                                  // The link is carried in XML comments inside the UID element
                                  // rather than in its text. All comment nodes are joined in
                                  // document order and then decoded as one string.
-                                 errorfaulthandling = DecodeUrl((((XElement)element.Element("UID")).Nodes().OfType<XComment>().Select(s => s.Value).Aggregate(new StringBuilder(), (s, i) => s.Append(i), s => s.ToString()))).ToString();
+                                 errorUrl = DecodeUrl((((XElement)element.Element("UID")).Nodes().OfType<XComment>().Select(s => s.Value).Aggregate(new StringBuilder(), (s, i) => s.Append(i), s => s.ToString()))).ToString();
                             }
                             else
                             {
                                 Logger.Error("No UID Found in Diag Output with Failure Status ");
-                                errorfaulthandling = null;
+                                errorUrl = null;
                             }
 
-                            ErrorResultObj errorpacketInfo = new ErrorResultObj(deviceName, errorCode, errorfaulthandling);
-                            Logger.Info(string.Format("Failure Device Name:{0}, ErrorCode:{1} and ErrorURL :{2}", deviceName, errorCode, errorfaulthandling));
+                            ErrorResultObj errorpacketInfo = new ErrorResultObj(deviceName, errorCode, errorUrl);
+                            Logger.Info(string.Format("Failure Device Name:{0}, ErrorCode:{1} and ErrorURL :{2}", deviceName, errorCode, errorUrl));
                             ListOfSubTestErrorInfo.Add(errorpacketInfo);
 
                         }
@@ -1184,7 +1184,7 @@ namespace WinPEDiags
         }
 
         /// <summary>
-        /// Obtains Mnemonic for the received error message based on look up table - Errorymap.xml
+        /// Obtains Mnemonic for the received error message based on look up table - errormap.xml
         /// </summary>
         /// <param name="DiagErrorCode"></param>
         /// <returns></returns>
@@ -1204,10 +1204,10 @@ namespace WinPEDiags
                     // The resource name is the assembly's simple name followed by ".errormap.xml".
                     // If no such resource is embedded, the stream is null, XDocument.Load throws,
                     // and the catch returns null.
-                    using Stream readmestream = assembly.GetManifestResourceStream(assembly.GetName().Name + "."  + diagErrorCodeXml );
+                    using Stream errorMapStream = assembly.GetManifestResourceStream(assembly.GetName().Name + "."  + diagErrorCodeXml );
                     new XDocument();
 
-                    foreach (XElement element in XDocument.Load(readmestream).Descendants("alldata"))
+                    foreach (XElement element in XDocument.Load(errorMapStream).Descendants("alldata"))
                     {
                         // A code attribute that is missing gives null through '?.' rather than
                         // throwing. Each alldata element is searched, and a match in a later
@@ -1385,8 +1385,8 @@ namespace WinPEDiags
                     Directory.CreateDirectory(diagExeFilePath);
                 }
 
-                string[] diagsDirectories = Directory.GetFiles(diagSrcFilePath);
-                foreach (string srcFile in diagsDirectories)
+                string[] diagSrcFiles = Directory.GetFiles(diagSrcFilePath);
+                foreach (string srcFile in diagSrcFiles)
                 {
                     string fileName = Path.GetFileName(srcFile);
                     string destFile = Path.Combine(diagExeFilePath, fileName);
