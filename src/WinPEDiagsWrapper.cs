@@ -202,7 +202,7 @@ namespace WinPEDiags
             if (diagWorker.IsBusy == false)
             {
                 DiagCompletion = false;
-                diagWorker.RunWorkerAsync((object)DiagTestName);
+                diagWorker.RunWorkerAsync(DiagTestName);
             }
         }
 
@@ -1150,7 +1150,7 @@ namespace WinPEDiags
                                  // The link is carried in XML comments inside the UID element
                                  // rather than in its text. All comment nodes are joined in
                                  // document order and then decoded as one string.
-                                 errorUrl = DecodeUrl((((XElement)element.Element("UID")).Nodes().OfType<XComment>().Select(s => s.Value).Aggregate(new StringBuilder(), (s, i) => s.Append(i), s => s.ToString()))).ToString();
+                                 errorUrl = DecodeUrl((element.Element("UID").Nodes().OfType<XComment>().Select(s => s.Value).Aggregate(new StringBuilder(), (s, i) => s.Append(i), s => s.ToString()))).ToString();
                             }
                             else
                             {
@@ -1205,7 +1205,6 @@ namespace WinPEDiags
                     // If no such resource is embedded, the stream is null, XDocument.Load throws,
                     // and the catch returns null.
                     using Stream errorMapStream = assembly.GetManifestResourceStream(assembly.GetName().Name + "."  + diagErrorCodeXml );
-                    new XDocument();
 
                     foreach (XElement element in XDocument.Load(errorMapStream).Descendants("alldata"))
                     {
